@@ -1005,6 +1005,9 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 			cellWitchCharForSell = null;
 			cell = null;
 
+			// The sold unit leaves the board's lists and combo counts at once.
+			ChekMyBoard ();
+
 			canvasController.characterPopup.SetActive (false);
 		}
 	}
