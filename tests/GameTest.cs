@@ -60,6 +60,6 @@ public abstract class GameTest
 		for (int i = 0; i < 300 && !game.ended; i++)
 			Program.Wait (1);
 		Assert.True (game.ended);
-		Program.Wait (3);
+		Program.Wait (4.5f);
 	}
 }
