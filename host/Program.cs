@@ -30,14 +30,15 @@ public static class Program
 			else if (words [0] == "wait") {
 				// A long wait shows the screen every two seconds while it changes.
 				string last = "";
-				for (float left = float.Parse (words [1]); left > 2; left -= 2) {
+				float seconds = float.Parse (words [1]);
+				for (; seconds > 2; seconds -= 2) {
 					Wait (2);
 					string screen = Screen ();
 					if (screen.Substring (screen.IndexOf ('\n')) != last)
 						Console.Write (screen);
 					last = screen.Substring (screen.IndexOf ('\n'));
 				}
-				Wait ((float.Parse (words [1]) - 0.001f) % 2);
+				Wait (seconds);
 			}
 			Console.Write (Screen ());
 		}

@@ -314,7 +314,7 @@ namespace UnityEngine
 		static List<Routine> routines = new List<Routine> ();
 		static Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo> ();
 		static bool endOfFrame;
-		public static int frameCount;
+		internal static int frameCount;
 
 		internal class Routine
 		{
@@ -465,8 +465,6 @@ namespace UnityEngine
 				return target;
 			return current + d / m * maxDistanceDelta;
 		}
-
-		public override string ToString () { return "(" + x + ", " + y + ", " + z + ")"; }
 	}
 
 	public struct Quaternion
@@ -520,7 +518,7 @@ namespace UnityEngine
 		public static float Range (float min, float max) { return min + (float)generator.NextDouble () * (max - min); }
 	}
 
-	public enum RuntimePlatform { LinuxPlayer, WindowsPlayer, Android, IPhonePlayer }
+	public enum RuntimePlatform { LinuxPlayer, Android }
 
 	public static class Application
 	{
