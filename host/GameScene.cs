@@ -51,6 +51,15 @@ public static class GameScene
 		return Enumerable.Range (0, count).Select (make).ToArray ();
 	}
 
+	static CellController Cell (string name, Vector3 position)
+	{
+		CellController cell = Node (name, null, typeof (BoxCollider)).AddComponent<CellController> ();
+		cell.tag = "Cell";
+		cell.transform.position = position;
+		cell.GetComponent<BoxCollider> ().size = new Vector3 (1, 0.2f, 1);
+		return cell;
+	}
+
 	static Sprite Blank (string name)
 	{
 		return new Sprite { name = name };
@@ -101,19 +110,14 @@ public static class GameScene
 		game.stunEffect = Node ("StunEffect", prefabs);
 
 		game.board = Many (64, i => {
-			CellController cell = Node ("Cell", null, typeof (BoxCollider)).AddComponent<CellController> ();
-			cell.tag = "Cell";
-			cell.transform.position = new Vector3 (i % 8, 0, i / 8);
+			CellController cell = Cell ("Cell", new Vector3 (i % 8, 0, i / 8));
 			cell.boardCantBuild = i >= 32;
-			cell.GetComponent<BoxCollider> ().size = new Vector3 (1, 0.2f, 1);
 			return cell;
 		});
 		game.fence = Many (8, i => {
-			CellController cell = Inactive (Node ("Bench", null, typeof (BoxCollider))).AddComponent<CellController> ();
-			cell.tag = "Cell";
-			cell.transform.position = new Vector3 (i, 0, -2);
+			CellController cell = Cell ("Bench", new Vector3 (i, 0, -2));
+			Inactive (cell.gameObject);
 			cell.fence = true;
-			cell.GetComponent<BoxCollider> ().size = new Vector3 (1, 0.2f, 1);
 			return cell;
 		});
 		game.cams = Many (5, i => {

@@ -34,9 +34,10 @@ public static class Program
 				for (; seconds > 2; seconds -= 2) {
 					Wait (2);
 					string screen = Screen ();
-					if (screen.Substring (screen.IndexOf ('\n')) != last)
+					string shown = screen.Substring (screen.IndexOf ('\n'));
+					if (shown != last)
 						Console.Write (screen);
-					last = screen.Substring (screen.IndexOf ('\n'));
+					last = shown;
 				}
 				Wait (seconds);
 			}
@@ -71,26 +72,25 @@ public static class Program
 		return true;
 	}
 
-	/// <summary>
-	/// Puts the pointer over the cell with that id, or away from every cell for -1.
-	/// </summary>
-	static void Point (int cellId)
-	{
-		CellController cell = UnityEngine.Object.FindObjectsOfType<CellController> ().FirstOrDefault (c => c.id == cellId);
-		Input.mousePosition = cell ? Camera.main.WorldToScreenPoint (cell.transform.position) : new Vector3 (-50, -50, 0);
-	}
-
 	public static void Press (int cellId)
 	{
-		Point (cellId);
-		Input.SetMouseButton (true);
-		Wait (ShortWhile);
+		Pointer (cellId, true);
 	}
 
 	public static void Release (int cellId)
 	{
-		Point (cellId);
-		Input.SetMouseButton (false);
+		Pointer (cellId, false);
+	}
+
+	/// <summary>
+	/// Puts the pointer over the cell with that id, or away from every cell for -1, and presses or
+	/// releases the button.
+	/// </summary>
+	static void Pointer (int cellId, bool down)
+	{
+		CellController cell = UnityEngine.Object.FindObjectsOfType<CellController> ().FirstOrDefault (c => c.id == cellId);
+		Input.mousePosition = cell ? Camera.main.WorldToScreenPoint (cell.transform.position) : new Vector3 (-50, -50, 0);
+		Input.SetMouseButton (down);
 		Wait (ShortWhile);
 	}
 

@@ -46,7 +46,9 @@ public class CharController : MonoBehaviour
 	/// </summary>
 	public void GetTarget ()
 	{
-		gameController = FindObjectOfType<GameController> ();
+		if (gameController == null) {
+			gameController = FindObjectOfType<GameController> ();
+		}
 
 		if (!hpBarShown) {
 			hpBarShown = true;
