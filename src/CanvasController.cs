@@ -60,6 +60,7 @@ public class CanvasController : MonoBehaviour
 	public Color upgradeColor;
 	private float timeToHideMessage;
 	private bool moneyProcess;
+	private Coroutine moneyAnimation;
 	public AudioSource aSource;
 	private bool startbtntrap;
 	private int m;
@@ -251,7 +252,9 @@ public class CanvasController : MonoBehaviour
 		PlayerPrefs.SetInt ("Silver", gameController.silverCoins);
 		PlayerPrefs.SetInt ("Gold", gameController.goldCoins);
 		moneyProcess = false;
-		StartCoroutine (MoneyAnimation (currSilverC, currGoldC));
+		if (moneyAnimation != null)
+			StopCoroutine (moneyAnimation);
+		moneyAnimation = StartCoroutine (MoneyAnimation (gameController.silverCoins - currSilverC, gameController.goldCoins - currGoldC));
 	}
 
 	IEnumerator MoneyAnimation (float s, float g)
@@ -263,16 +266,16 @@ public class CanvasController : MonoBehaviour
 				silverCoinsText [0].text = (gameController.silverCoins - (int)s) + "";
 				silverCoinsText [1].text = (gameController.silverCoins - (int)s) + "";
 				}else {
-				silverCoinsText [0].text = (gameController.silverCoins + (int)s) + "";
-				silverCoinsText [1].text = (gameController.silverCoins + (int)s) + "";
+				silverCoinsText [0].text = (gameController.silverCoins - (int)s) + "";
+				silverCoinsText [1].text = (gameController.silverCoins - (int)s) + "";
 				}
 				g = Mathf.Lerp (g, 0, Time.deltaTime * 6);
 				if(g>0){
 				goldCoinsText [0].text = (gameController.goldCoins - (int)g) + "";
 				goldCoinsText [1].text = (gameController.goldCoins - (int)g) + "";
 				}else{
-				goldCoinsText [0].text = (gameController.goldCoins + (int)g) + "";
-				goldCoinsText [1].text = (gameController.goldCoins + (int)g) + "";
+				goldCoinsText [0].text = (gameController.goldCoins - (int)g) + "";
+				goldCoinsText [1].text = (gameController.goldCoins - (int)g) + "";
 				}
 				if ((int)s == 0 && (int)g == 0)
 					moneyProcess = false;
@@ -366,6 +369,7 @@ public class CanvasController : MonoBehaviour
 		}
 		enemyAvailableCharPool.Sort (PriceCompare);
 		List<GameObject> _char = new List<GameObject> ();
+		List<int> _merge = new List<int> ();
 		int _cost = enemyCosts;
 		int insideCells = 0;
 		for (int i = 0; i < gameController.myCharsOnBoard.Count; i++) {
@@ -391,7 +395,7 @@ public class CanvasController : MonoBehaviour
 					}
 					_char.Add (charPool [0]);
 					insideCells++;
-					_char [_char.Count - 1].GetComponent<CharController> ().enemyMerge = gameController.myCharsOnBoard [i].GetComponent<CharController> ().merge;
+					_merge.Add (gameController.myCharsOnBoard [i].GetComponent<CharController> ().merge);
 					switch (gameController.myCharsOnBoard [i].GetComponent<CharController> ().merge) {
 					case 1:
 						_cost -= gameController.myCharsOnBoard [i].GetComponent<CharController> ().price * 3;
@@ -408,6 +412,7 @@ public class CanvasController : MonoBehaviour
 		while (_cost > 0) {
 			int id = Random.Range (0, enemyAvailableCharPool.Count);
 			_char.Add (enemyAvailableCharPool [id]);
+			_merge.Add (0);
 			insideCells++;
 			_cost -= enemyAvailableCharPool [id].GetComponent<CharController> ().price;
 		}
@@ -423,7 +428,7 @@ public class CanvasController : MonoBehaviour
 				break;
 			int id = Random.Range (0, _char.Count);
 			_board [i].insideCharacter = Instantiate (_char [id], new Vector3 (_board [i].transform.position.x, 1.15f, _board [i].transform.position.z), gameController.board [32].transform.rotation) as GameObject;
-			_board [i].insideCharacter.GetComponent<CharController> ().merge = _board [i].insideCharacter.GetComponent<CharController> ().enemyMerge;
+			_board [i].insideCharacter.GetComponent<CharController> ().merge = _merge [id];
 			if (_board [i].insideCharacter.GetComponent<CharController> ().merge>0) {
 				_board [i].insideCharacter.GetComponent<CharController> ().hp *= 2;
 				_board [i].insideCharacter.GetComponent<CharController> ().damage *= 2;
@@ -438,6 +443,7 @@ public class CanvasController : MonoBehaviour
 				_board [i].insideCharacter.GetComponent<CharController> ().merger = true;
 			}
 			_char.RemoveAt (id);
+			_merge.RemoveAt (id);
 		}
 		for (int i = gameController.board.Length / 2; i < gameController.board.Length; i++) {
 			if (gameController.board [i].insideCharacter != null)

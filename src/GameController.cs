@@ -100,9 +100,10 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 
 		public void onRewardedVideoClosed(bool finished) 
 		{
-			// The reward is granted on close, after a frame end, so coin and button updates run
-			// from a coroutine rather than inside the ad callback.
-			StartCoroutine(RewardResult());
+			// A video watched to its end is rewarded on close, after a frame end, so coin and
+			// button updates run from a coroutine rather than inside the ad callback.
+			if (finished)
+				StartCoroutine(RewardResult());
 		}
 
 		/// <summary>
@@ -509,7 +510,7 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 							PlayerPrefs.SetInt ("CellMerge" + currCell.id, currCell.insideCharacter.GetComponent<CharController> ().merge);
 
 							cg.transform.position = new Vector3 (currCell.transform.position.x, 1.15f, currCell.transform.position.z);
-							currCharacter.transform.rotation = currCell.transform.rotation;
+							cg.transform.rotation = currCell.transform.rotation;
 
 							currCell = null;
 							currCharacter = null;
@@ -574,7 +575,7 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 									PlayerPrefs.SetInt ("CellMerge" + currCell.id, currCell.insideCharacter.GetComponent<CharController> ().merge);
 
 									firstOnTheBoard.transform.position = new Vector3 (currCell.transform.position.x, 1.15f, currCell.transform.position.z);
-									currCharacter.transform.rotation = currCell.transform.rotation;
+									firstOnTheBoard.transform.rotation = currCell.transform.rotation;
 
 									currCell = null;
 									currCharacter = null;
@@ -762,7 +763,13 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 				if (Physics.Raycast (_m [i].merge [1].transform.position + Vector3.up, Vector3.down, out ha)) {
 					if (ha.collider.GetComponent<CellController> ()) {
 
-						// Resetting merger lets the boost below run again for the promoted tier.
+						// The promoted unit drops the boost of its old tier, and resetting merger lets
+						// the boost below apply the new tier once.
+						if (_m [i].merge [1].GetComponent<CharController>().merger) {
+							_m [i].merge [1].GetComponent<CharController>().hp /= 2;
+							_m [i].merge [1].GetComponent<CharController>().damage /= 2;
+							_m [i].merge [1].GetComponent<CharController>().magicDamageMultiplicator -= 0.25f;
+						}
 						_m [i].merge [1].GetComponent<CharController>().merger = false;
 						_m [i].merge [1].GetComponent<CharController>().merge ++;
 
@@ -957,8 +964,9 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 
 	public void OnSellCurrCharacter()
 	{
-		// Selling is blocked during battle and while the unit is still held.
-		if (!startedend && !cellWitchCharForSell.GetComponent<Animator> ().GetBool ("Fall")) {
+		// Selling is blocked during battle, while the unit is still held and once it has merged
+		// away.
+		if (!startedend && cellWitchCharForSell != null && !cellWitchCharForSell.GetComponent<Animator> ().GetBool ("Fall")) {
 			canvasController.aSource.PlayOneShot (canvasController.audioFx [0]);
 
 			// The refund scales with tier: a merge-1 unit counts as 3 base units and merge-2 as 9.
@@ -1084,6 +1092,7 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 
 
 				charAvailable.Add (o);
+				PlayerPrefs.SetInt ("cAvailable" + i, o.GetComponent<CharController> ().id);
 
 				cams [i].SetActive (true);
 			}

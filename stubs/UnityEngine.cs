@@ -282,13 +282,20 @@ namespace UnityEngine
 
 		public Coroutine StartCoroutine (IEnumerator routine)
 		{
-			Engine.Step (new Engine.Routine { owner = this, body = routine });
-			return new Coroutine ();
+			Engine.Routine r = new Engine.Routine { owner = this, body = routine };
+			Engine.Step (r);
+			return new Coroutine { routine = r };
+		}
+
+		public void StopCoroutine (Coroutine c)
+		{
+			Engine.routines.Remove (c.routine);
 		}
 	}
 
 	public class Coroutine
 	{
+		internal Engine.Routine routine;
 	}
 
 	public class WaitForSeconds
@@ -311,7 +318,7 @@ namespace UnityEngine
 		internal static List<GameObject> objects = new List<GameObject> ();
 		internal static List<Object> doomed = new List<Object> ();
 		internal static string sceneToLoad;
-		static List<Routine> routines = new List<Routine> ();
+		internal static List<Routine> routines = new List<Routine> ();
 		static Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo> ();
 		static bool endOfFrame;
 		internal static int frameCount;

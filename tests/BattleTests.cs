@@ -57,6 +57,24 @@ public class BattleTests : GameTest
 	}
 
 	[Fact]
+	public void TheEnemyMirrorsAMergedUnitOnce ()
+	{
+		PlayerPrefs.SetInt ("Level", 2);
+		PlayerPrefs.SetInt ("CurrLevel", 2);
+		Save (8, Race.Human, Class.Warrior, 1);
+		Save (9, Race.Elf, Class.Healer);
+		Save (10, Race.Orc, Class.Hunter);
+		Program.Start ();
+		Program.Click ("Line");
+
+		Program.Click ("Play");
+		Program.Wait (2);
+
+		Assert.Equal (3, Game.enemyBoard.Count);
+		Assert.Single (Game.enemyBoard, e => e.GetComponent<CharController> ().merge == 1);
+	}
+
+	[Fact]
 	public void AWeakBoardLosesTheRun ()
 	{
 		PlayerPrefs.SetInt ("Level", 9);

@@ -163,11 +163,21 @@ public class RoundTests : GameTest
 	public void ATierTwoUnitDoublesTwiceAndShowsItsBadge ()
 	{
 		Save (0, Race.Human, Class.Warrior, 2);
+		Save (1, Race.Human, Class.Warrior, 1);
+		Save (8, Race.Human, Class.Warrior, 1);
+		Save (9, Race.Human, Class.Warrior, 1);
 		Program.Start ();
 
 		Assert.Equal (480, Unit (0).hp);
 		Assert.Equal (1.5f, Unit (0).magicDamageMultiplicator);
 		Assert.True (Unit (0).transform.GetChild (0).GetChild (1).gameObject.activeSelf);
+
+		Program.Click ("Line");
+		Drag (1, 10);
+		Assert.Equal (2, Unit (9).merge);
+		Assert.Equal (480, Unit (9).hp);
+		Assert.Equal (48, Unit (9).damage);
+		Assert.Equal (1.5f, Unit (9).magicDamageMultiplicator);
 	}
 
 	[Fact]
