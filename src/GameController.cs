@@ -1148,6 +1148,6 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 	/// </summary>
 	public void OnGetBonusSilver()
 	{
-		Appodeal.show (128);
+		Appodeal.show (Appodeal.REWARDED_VIDEO);
 	}
 }
