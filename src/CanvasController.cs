@@ -427,13 +427,13 @@ public class CanvasController : MonoBehaviour
 			if (_char.Count == 0)
 				break;
 			int id = Random.Range (0, _char.Count);
-			_board [i].insideCharacter = Instantiate (_char [id], new Vector3 (_board [i].transform.position.x, 1.15f, _board [i].transform.position.z), gameController.board [32].transform.rotation) as GameObject;
+			_board [i].insideCharacter = Instantiate (_char [id], new Vector3 (_board [i].transform.position.x, 1.15f, _board [i].transform.position.z), gameController.board [32].transform.rotation);
 			_board [i].insideCharacter.GetComponent<CharController> ().merge = _merge [id];
 			if (_board [i].insideCharacter.GetComponent<CharController> ().merge>0) {
 				_board [i].insideCharacter.GetComponent<CharController> ().hp *= 2;
 				_board [i].insideCharacter.GetComponent<CharController> ().damage *= 2;
 				_board [i].insideCharacter.GetComponent<CharController> ().magicDamageMultiplicator += 0.25f;
-				GameObject canvMerge = Instantiate (gameController.mergeCanvas, _board [i].insideCharacter.transform.position + gameController.mergeCanvas.transform.position, gameController.mergeCanvas.transform.rotation, _board [i].insideCharacter.transform) as GameObject;
+				GameObject canvMerge = Instantiate (gameController.mergeCanvas, _board [i].insideCharacter.transform.position + gameController.mergeCanvas.transform.position, gameController.mergeCanvas.transform.rotation, _board [i].insideCharacter.transform);
 				if (_board [i].insideCharacter.GetComponent<CharController> ().merge > 1) {
 					_board [i].insideCharacter.GetComponent<CharController> ().hp *= 2;
 					_board [i].insideCharacter.GetComponent<CharController> ().damage *= 2;
@@ -518,11 +518,11 @@ public class CanvasController : MonoBehaviour
 	public void ShowHpBar (CharController target, bool enemy)
 	{
 		if (enemy) {
-			GameObject _hpBar = Instantiate (hpBar [1], Camera.main.WorldToScreenPoint (target.transform.position), Quaternion.identity, overlayCanvas) as GameObject;
+			GameObject _hpBar = Instantiate (hpBar [1], Camera.main.WorldToScreenPoint (target.transform.position), Quaternion.identity, overlayCanvas);
 			_hpBar.GetComponent<HpBarController> ().target = target;
 			hpBars.Add (_hpBar);
 		} else {
-			GameObject _hpBar = Instantiate (hpBar [0], Camera.main.WorldToScreenPoint (target.transform.position), Quaternion.identity, overlayCanvas) as GameObject;
+			GameObject _hpBar = Instantiate (hpBar [0], Camera.main.WorldToScreenPoint (target.transform.position), Quaternion.identity, overlayCanvas);
 			_hpBar.GetComponent<HpBarController> ().target = target;
 			hpBars.Add (_hpBar);
 		}
@@ -542,7 +542,7 @@ public class CanvasController : MonoBehaviour
 
 	public void ShowDamageCloud (Vector3 pos, bool critical, float damage, bool isMine)
 	{
-		GameObject _damageCloud = Instantiate (damageCloud, Camera.main.WorldToScreenPoint (pos), Quaternion.identity, overlayCanvas) as GameObject;
+		GameObject _damageCloud = Instantiate (damageCloud, Camera.main.WorldToScreenPoint (pos), Quaternion.identity, overlayCanvas);
 		if (critical) {
 			_damageCloud.transform.localScale = Vector3.one * 1.65f;
 			_damageCloud.GetComponentInChildren<Text> ().color = criticalColor;
@@ -563,7 +563,7 @@ public class CanvasController : MonoBehaviour
 
 	public void ShowHealCloud (Vector3 pos, float value)
 	{
-		GameObject _damageCloud = Instantiate (damageCloud, Camera.main.WorldToScreenPoint (pos), Quaternion.identity, overlayCanvas) as GameObject;
+		GameObject _damageCloud = Instantiate (damageCloud, Camera.main.WorldToScreenPoint (pos), Quaternion.identity, overlayCanvas);
 		_damageCloud.GetComponentInChildren<Text> ().color = healingColor;
 		_damageCloud.GetComponentInChildren<Text> ().text = (int)value + "";
 	}
@@ -657,7 +657,7 @@ public class CanvasController : MonoBehaviour
 		} else {
 			int bookPageIndex = 0;
 			for (int i = (currRaceId * 5); i< (currRaceId * 5) + 5; i++) {
-				GameObject _char = Instantiate (gameController.characterList [i], bookCams.transform.GetChild (bookPageIndex).GetChild (0).position, bookCams.transform.GetChild (bookPageIndex).GetChild (0).rotation, bookContainer) as GameObject;
+				GameObject _char = Instantiate (gameController.characterList [i], bookCams.transform.GetChild (bookPageIndex).GetChild (0).position, bookCams.transform.GetChild (bookPageIndex).GetChild (0).rotation, bookContainer);
 				foreach (Transform delegat in _char.GetComponentsInChildren<Transform>()) {
 					delegat.gameObject.layer = 9;
 				}
@@ -710,7 +710,7 @@ public class CanvasController : MonoBehaviour
 
 		int bookPageIndex = 0;
 		for (int i = (currRaceId * 5); i< (currRaceId * 5) + 5; i++) {
-			GameObject _char = Instantiate (gameController.characterList [i], bookCams.transform.GetChild (bookPageIndex).GetChild (0).position, bookCams.transform.GetChild (bookPageIndex).GetChild (0).rotation, bookContainer) as GameObject;
+			GameObject _char = Instantiate (gameController.characterList [i], bookCams.transform.GetChild (bookPageIndex).GetChild (0).position, bookCams.transform.GetChild (bookPageIndex).GetChild (0).rotation, bookContainer);
 			foreach (Transform delegat in _char.GetComponentsInChildren<Transform>()) {
 				delegat.gameObject.layer = 9;
 			}
