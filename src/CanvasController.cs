@@ -97,7 +97,7 @@ public class CanvasController : MonoBehaviour
 					aSource.PlayOneShot (audioFx [4]);
 					gameController.goldCoins -= boardLimitCosts [levelL];
 					gameController.availableCells = PlayerPrefs.GetInt ("Acells") + 3;
-					gameController.ac = gameController.availableCells - gameController.myCharsOnBoard.Count;
+					gameController.freeBoardCells = gameController.availableCells - gameController.myCharsOnBoard.Count;
 					AvailableCellsTextUpdate (gameController.myCharsOnBoard.Count, gameController.availableCells);
 					UpdateShop ();
 					UpdateMoney ();

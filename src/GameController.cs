@@ -48,7 +48,7 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 	/// Free board slots: availableCells minus units on the board. Moving units, selling and merging
 	/// must keep it in step, or the board limit drifts.
 	/// </summary>
-	public int ac = 0;
+	public int freeBoardCells = 0;
 
 	RaycastHit touchHit;
 	GameObject currCharacter;
@@ -84,7 +84,7 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 	/// <summary>
 	/// Merge groups, rebuilt from scratch on each ChekMyBoard.
 	/// </summary>
-	public List<MergeUtility> _m = new List<MergeUtility>();
+	public List<MergeUtility> mergeGroups = new List<MergeUtility>();
 
 		public void onRewardedVideoLoaded(bool precache) {}
 
@@ -402,8 +402,8 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 		ChekMyBoard ();
 
 		// Recomputed from the final board count after the load-time merge pass, which also adjusts
-		// ac.
-		ac = availableCells - myCharsOnBoard.Count;
+		// freeBoardCells.
+		freeBoardCells = availableCells - myCharsOnBoard.Count;
 
 		canvasController.AvailableCellsTextUpdate (myCharsOnBoard.Count, availableCells);
 	}
@@ -517,7 +517,7 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 						} else {
 							// Moving from board to bench frees a slot.
 							if (!currCell.fence && touchHit.collider.GetComponent<CellController> ().fence) {
-								ac++;
+								freeBoardCells++;
 
 								CellController c = touchHit.collider.GetComponent<CellController> ();
 								currCharacter.transform.position = new Vector3 (c.transform.position.x, 1.15f, c.transform.position.z);
@@ -540,9 +540,9 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 							} else if (currCell.fence && !touchHit.collider.GetComponent<CellController> ().fence) {
 								// Moving from bench to board uses a slot. Below zero means the
 								// board was already full.
-								ac--;
+								freeBoardCells--;
 
-								if (ac < 0) {									
+								if (freeBoardCells < 0) {									
 									RaycastHit ha;
 									// On a full board, the unit in the lowest-index board cell,
 									// myCharsOnBoard[0], is pushed back to the bench cell just
@@ -581,7 +581,7 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 									currCharacter = null;
 									// One unit in and one out leaves the count unchanged, so the
 									// earlier decrement is undone.
-									ac++;
+									freeBoardCells++;
 								} 
 								else 
 								{
@@ -627,7 +627,7 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 								currCharacter = null;
 							}
 
-							canvasController.AvailableCellsTextUpdate (availableCells - ac, availableCells);
+							canvasController.AvailableCellsTextUpdate (availableCells - freeBoardCells, availableCells);
 						}
 
 						// Every drop on a cell, even a no-op, re-runs merging and buffs.
@@ -706,7 +706,7 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 	/// </summary>
 	public void ChekMyBoard()
 	{
-		_m.Clear ();
+		mergeGroups.Clear ();
 
 		// Only the first half of board is scanned as the player's side, both here and in the buff
 		// pass below. Bench units are never merged.
@@ -714,37 +714,37 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 			// Units are grouped by id and merge level, so only identical units of the same tier
 			// combine. Units at merge 3 or higher are left out.
 			if (board [i].insideCharacter != null && board [i].insideCharacter.GetComponent<CharController> ().merge < 3) {
-				if (_m.Count > 0) {
-					for (int c = 0; c < _m.Count; c++) {
-						if (_m [c].merge [0].GetComponent<CharController> ().id == board [i].insideCharacter.GetComponent<CharController> ().id && _m [c].merge[0].GetComponent<CharController> ().merge == board [i].insideCharacter.GetComponent<CharController> ().merge) {
-							_m [c].merge.Add (board [i].insideCharacter);
+				if (mergeGroups.Count > 0) {
+					for (int c = 0; c < mergeGroups.Count; c++) {
+						if (mergeGroups [c].merge [0].GetComponent<CharController> ().id == board [i].insideCharacter.GetComponent<CharController> ().id && mergeGroups [c].merge[0].GetComponent<CharController> ().merge == board [i].insideCharacter.GetComponent<CharController> ().merge) {
+							mergeGroups [c].merge.Add (board [i].insideCharacter);
 							break;
 						} else {
-							if (c == _m.Count - 1) {
-								_m.Add (new MergeUtility ());
+							if (c == mergeGroups.Count - 1) {
+								mergeGroups.Add (new MergeUtility ());
 
-								_m [_m.Count - 1].merge.Add (board [i].insideCharacter);
+								mergeGroups [mergeGroups.Count - 1].merge.Add (board [i].insideCharacter);
 
 								break;
 							}
 						}
 					}
 				} else {
-					_m.Add (new MergeUtility ());
+					mergeGroups.Add (new MergeUtility ());
 
-					_m [0].merge.Add (board [i].insideCharacter);
+					mergeGroups [0].merge.Add (board [i].insideCharacter);
 				}
 			}
 		}
 
-		for (int i = 0; i < _m.Count; i++) {
+		for (int i = 0; i < mergeGroups.Count; i++) {
 			// Exactly three matching units merge. The first and third are removed and the second
 			// is promoted one tier in place.
-			if (_m [i].merge.Count == 3) {
+			if (mergeGroups [i].merge.Count == 3) {
 				
 
 				RaycastHit ha;
-				if (Physics.Raycast (_m [i].merge [0].transform.position + Vector3.up, Vector3.down, out ha)) {
+				if (Physics.Raycast (mergeGroups [i].merge [0].transform.position + Vector3.up, Vector3.down, out ha)) {
 					if (ha.collider.GetComponent<CellController> ()) {
 						// Clearing the cells before the buff pass matters. Destroy only takes
 						// effect at frame end, so otherwise the removed units would still be
@@ -756,29 +756,29 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 					}
 				}
 
-				Destroy (_m [i].merge [0]);
+				Destroy (mergeGroups [i].merge [0]);
 
-				Instantiate (mergeEffect, _m [i].merge [1].transform.position, mergeEffect.transform.rotation);
+				Instantiate (mergeEffect, mergeGroups [i].merge [1].transform.position, mergeEffect.transform.rotation);
 
-				if (Physics.Raycast (_m [i].merge [1].transform.position + Vector3.up, Vector3.down, out ha)) {
+				if (Physics.Raycast (mergeGroups [i].merge [1].transform.position + Vector3.up, Vector3.down, out ha)) {
 					if (ha.collider.GetComponent<CellController> ()) {
 
 						// The promoted unit drops the boost of its old tier, and resetting merger lets
 						// the boost below apply the new tier once.
-						if (_m [i].merge [1].GetComponent<CharController>().merger) {
-							_m [i].merge [1].GetComponent<CharController>().hp /= 2;
-							_m [i].merge [1].GetComponent<CharController>().damage /= 2;
-							_m [i].merge [1].GetComponent<CharController>().magicDamageMultiplicator -= 0.25f;
+						if (mergeGroups [i].merge [1].GetComponent<CharController>().merger) {
+							mergeGroups [i].merge [1].GetComponent<CharController>().hp /= 2;
+							mergeGroups [i].merge [1].GetComponent<CharController>().damage /= 2;
+							mergeGroups [i].merge [1].GetComponent<CharController>().magicDamageMultiplicator -= 0.25f;
 						}
-						_m [i].merge [1].GetComponent<CharController>().merger = false;
-						_m [i].merge [1].GetComponent<CharController>().merge ++;
+						mergeGroups [i].merge [1].GetComponent<CharController>().merger = false;
+						mergeGroups [i].merge [1].GetComponent<CharController>().merge ++;
 
-						PlayerPrefs.SetInt ("CellMerge" + ha.collider.GetComponent<CellController> ().id, _m [i].merge [1].GetComponent<CharController>().merge);
+						PlayerPrefs.SetInt ("CellMerge" + ha.collider.GetComponent<CellController> ().id, mergeGroups [i].merge [1].GetComponent<CharController>().merge);
 					}
 				}
 
 
-				if (Physics.Raycast (_m [i].merge [2].transform.position + Vector3.up, Vector3.down, out ha)) {
+				if (Physics.Raycast (mergeGroups [i].merge [2].transform.position + Vector3.up, Vector3.down, out ha)) {
 					if (ha.collider.GetComponent<CellController> ()) {
 						ha.collider.GetComponent<CellController> ().insideCharacter = null;
 
@@ -787,11 +787,11 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 					}
 				}
 
-				Destroy (_m [i].merge [2]);
+				Destroy (mergeGroups [i].merge [2]);
 
 				// Two units left the board, so two slots are freed.
-				ac = ac + 2;
-				canvasController.AvailableCellsTextUpdate (availableCells - ac, availableCells);
+				freeBoardCells = freeBoardCells + 2;
+				canvasController.AvailableCellsTextUpdate (availableCells - freeBoardCells, availableCells);
 			}
 		}
 
@@ -990,11 +990,11 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 				}
 			}
 
-			// Only board units hold a slot, so selling from the bench leaves ac unchanged.
+			// Only board units hold a slot, so selling from the bench leaves freeBoardCells unchanged.
 			if (!cell.fence) {
-				ac++;
+				freeBoardCells++;
 
-				canvasController.AvailableCellsTextUpdate (availableCells - ac, availableCells);
+				canvasController.AvailableCellsTextUpdate (availableCells - freeBoardCells, availableCells);
 			}
 
 

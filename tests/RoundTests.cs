@@ -92,7 +92,7 @@ public class RoundTests : GameTest
 
 		Drag (8, 0);
 		Assert.Contains ("Board: 0/3", Screen);
-		Assert.Equal (3, Game.ac);
+		Assert.Equal (3, Game.freeBoardCells);
 	}
 
 	[Fact]
@@ -110,7 +110,7 @@ public class RoundTests : GameTest
 		Assert.Equal ("HumanMage", Cell (11).insideCharacter.name);
 		Assert.Equal ("HumanWarrior", Cell (0).insideCharacter.name);
 		Assert.Null (Cell (8).insideCharacter);
-		Assert.Equal (0, Game.ac);
+		Assert.Equal (0, Game.freeBoardCells);
 		Assert.Equal (3, Game.myCharsOnBoard.Count);
 	}
 
@@ -212,7 +212,7 @@ public class RoundTests : GameTest
 		Program.Click ("Sell");
 
 		Assert.Equal (2 + 3 * 9, Game.silverCoins);
-		Assert.Equal (3, Game.ac);
+		Assert.Equal (3, Game.freeBoardCells);
 	}
 
 	[Fact]
