@@ -67,7 +67,7 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 	/// <summary>
 	/// Unit chosen for sale, set when a cell is pressed.
 	/// </summary>
-	CharController cellWitchCharForSell;
+	CharController charForSell;
 
 	public List<GameObject> charAvailable = new List<GameObject>();
 
@@ -458,7 +458,7 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 
 							// The character is remembered for OnSellCurrCharacter even after the
 							// drag ends.
-							cellWitchCharForSell = currCell.insideCharacter.GetComponent<CharController> ();
+							charForSell = currCell.insideCharacter.GetComponent<CharController> ();
 
 							currCharacter = touchHit.collider.GetComponent<CellController> ().insideCharacter;
 
@@ -966,25 +966,25 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 	{
 		// Selling is blocked during battle, while the unit is still held and once it has merged
 		// away.
-		if (!startedend && cellWitchCharForSell != null && !cellWitchCharForSell.GetComponent<Animator> ().GetBool ("Fall")) {
+		if (!startedend && charForSell != null && !charForSell.GetComponent<Animator> ().GetBool ("Fall")) {
 			canvasController.aSource.PlayOneShot (canvasController.audioFx [0]);
 
 			// The refund scales with tier: a merge-1 unit counts as 3 base units and merge-2 as 9.
 			// For example, price 2 at merge 2 returns 18.
 			int k = 1;
 
-			if (cellWitchCharForSell.merge == 1) {
+			if (charForSell.merge == 1) {
 				k = 3;
 			}
 
-			if (cellWitchCharForSell.merge == 2) {
+			if (charForSell.merge == 2) {
 				k = 9;
 			}
 
-			silverCoins = silverCoins + (cellWitchCharForSell.price * k);
+			silverCoins = silverCoins + (charForSell.price * k);
 
 			RaycastHit ha;
-			if (Physics.Raycast (cellWitchCharForSell.transform.position + Vector3.up, Vector3.down, out ha)) {
+			if (Physics.Raycast (charForSell.transform.position + Vector3.up, Vector3.down, out ha)) {
 				if (ha.collider.GetComponent<CellController> ()) {
 					cell = ha.collider.GetComponent<CellController> ();
 				}
@@ -1000,7 +1000,7 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 
 			canvasController.UpdateMoney ();
 
-			Destroy (cellWitchCharForSell.gameObject);
+			Destroy (charForSell.gameObject);
 
 			PlayerPrefs.DeleteKey ("Cell" + cell.id);
 			PlayerPrefs.DeleteKey ("CellMerge" + cell.id);
@@ -1010,7 +1010,7 @@ public class GameController : MonoBehaviour, IRewardedVideoAdListener
 			currCell = null;
 			currCharacter = null;
 
-			cellWitchCharForSell = null;
+			charForSell = null;
 			cell = null;
 
 			// The sold unit leaves the board's lists and combo counts at once.
